@@ -263,13 +263,13 @@ public static class SingleFieldSearcher {
 
                 break;
             }
-            // The pattern runs against the original-case value, though the pattern text itself has
-            // been lower-cased.
+            // The lower-cased pattern runs case-insensitively on the original-case value, so the
+            // preview offsets and casing come from dbValue.
             case FieldComparer.Regex: {
                 try {
                     // A new compiled regex is built per call; a malformed pattern throws and is
                     // logged at debug level as a miss rather than failing the search.
-                    Regex regex = new Regex(queryValue, RegexOptions.Compiled);
+                    Regex regex = new Regex(queryValue, RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
                     Match match = regex.Match(dbValue);
 
                     if (match.Success) {

@@ -76,6 +76,11 @@ namespace Dacryptero.Data.Generator
             return sb.ToString();
         }
 
+        /// <summary>
+        /// The URL prefix of the name files; the start sets it from Generator:NameSource.
+        /// </summary>
+        public static string Source { get; set; } = @"https://names.example/american-names/";
+
         public static async Task<NameGenerator> GetNameGeneratorAsync()
         {
             WebClient wc = new();
@@ -83,16 +88,16 @@ namespace Dacryptero.Data.Generator
             List<string> firstNames = new();
             Serilog.Log.Verbose("Download female first names");
             firstNames.AddRange(await GetNamesAsync(wc,
-                @"https://names.example/american-names/firstnames_f.json").ConfigureAwait(false));
+                Source + "firstnames_f.json").ConfigureAwait(false));
 
             Serilog.Log.Verbose("Download male first names");
             firstNames.AddRange(await GetNamesAsync(wc,
-                @"https://names.example/american-names/firstnames_m.json").ConfigureAwait(false));
+                Source + "firstnames_m.json").ConfigureAwait(false));
 
             Serilog.Log.Verbose("Download surnames");
             List<string> lastNames = new();
             lastNames.AddRange(await GetNamesAsync(wc,
-                @"https://names.example/american-names/surnames.json").ConfigureAwait(false));
+                Source + "surnames.json").ConfigureAwait(false));
 
             // Female and male first names share one pool, so each name in the pool is equally
             // likely to be picked.

@@ -15,6 +15,11 @@ namespace Dacryptero.Data.Generator
 
         public string Source { get; }
 
+        /// <summary>
+        /// The URL of the wiki API; the start sets it from Generator:WikiSource.
+        /// </summary>
+        public static string ApiSource { get; set; } = "https://en.wikipedia.org/w/api.php";
+
         public Markow<string> Markow { get; }
 
         public WikiMarkow(string source, Markow<string> markow)
@@ -27,7 +32,7 @@ namespace Dacryptero.Data.Generator
         {
             Serilog.Log.Verbose("Build Wiki Markow for {title}", title);
 
-            string url = "https://en.wikipedia.org/w/api.php?action=query&format=json&titles=" +
+            string url = ApiSource + "?action=query&format=json&titles=" +
                 HttpUtility.UrlEncode(title) + "&prop=extracts&exintro&explaintext";
 
             JsonElement rootElement = JsonDocument.Parse(await new System.Net.WebClient().DownloadDataTaskAsync(url).ConfigureAwait(false)).RootElement;

@@ -422,7 +422,7 @@ public class AstTransformer
                         // optionIndex is always smaller than index, so removing index first leaves
                         // optionIndex valid.
                         group.Options.RemoveAt(optionIndex);
-                        activeOptions.Remove(optionIndex);
+                        activeOptions = activeOptions.Where(x => x != optionIndex).Select(x => x > optionIndex ? x - 1 : x).ToHashSet();
                         // Two entries before the current position are gone, hence the step back by
                         // two.
                         index -= 2;

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Dacryptero.Search.AST;
 using LiteDB;
 using Serilog;
 

@@ -85,9 +85,10 @@ public class LoginUser : UserBase
 
         // An empty user handle is treated like a missing one, so every credential is tried instead
         // of none matching.
-        if (resp.UserHandle.Length == 0)
+        var userHandle = resp.UserHandle;
+        if (userHandle?.Length == 0)
         {
-            resp.UserHandle = null;
+            userHandle = null;
         }
 
         var found = false;
@@ -97,9 +98,9 @@ public class LoginUser : UserBase
         // databases, and each failure is reported under its database name.
         foreach (var (controller, access) in Access)
         {
-            if (resp.UserHandle != null)
+            if (userHandle != null)
             {
-                if (!IsEqual(access.FidoUserHandle.Span, resp.UserHandle))
+                if (!IsEqual(access.FidoUserHandle.Span, userHandle))
                 {
                     continue;
                 }
@@ -137,15 +138,16 @@ public class LoginUser : UserBase
         {
             var srp = await resp.VerifyAsync(
                 AssertionOptions,
-                resp.Origin,
+                Configuration,
                 access.FidoPublicKey.ToArray(),
                 access.FidoCounter,
-                (_) => Task.FromResult(true),
+                (_, _) => Task.FromResult(true),
+                null,
                 null
             );
             // The new signature counter is stored before the key is decrypted. A later decryption
             // failure still leaves the counter advanced.
-            access.FidoCounter = srp.Counter;
+            access.FidoCounter = srp.SignCount;
             await controller.Config.SaveAsync().ConfigureAwait(false);
         }
         catch (Exception e)

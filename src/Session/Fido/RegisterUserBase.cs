@@ -45,7 +45,8 @@ public abstract partial class RegisterUserBase : UserBase
             },
             AttestationConveyancePreference.Indirect,
             new List<PublicKeyCredentialDescriptor>(),
-            new AuthenticationExtensionsClientInputs()
+            new AuthenticationExtensionsClientInputs(),
+            PubKeyCredParam.Defaults
         );
     }
 
@@ -66,17 +67,17 @@ public abstract partial class RegisterUserBase : UserBase
             return "cannot parse attestation";
         }
 
-        Fido2.CredentialMakeResult success;
+        RegisteredPublicKeyCredential success;
         try
         {
             // The credential-id callback always returns true, so duplicate credential ids are not
             // rejected here.
-            success = await fido2.MakeNewCredentialAsync(
-                credentialDataRaw,
-                CredentialCreateOptions,
-                (_) => Task.FromResult(true),
-                null
-            );
+            success = await fido2.MakeNewCredentialAsync(new MakeNewCredentialParams
+            {
+                AttestationResponse = credentialDataRaw,
+                OriginalOptions = CredentialCreateOptions,
+                IsCredentialIdUniqueToUserCallback = (_, _) => Task.FromResult(true)
+            });
         }
         catch (Exception e)
         {

@@ -69,7 +69,7 @@ namespace Dacryptero.Web.Events.Receive
             // find role schema
             if (!schema.CombinedRoles.TryGetValue(person.Value.Value.Role, out var role_schema))
             {
-                await args.Connection.Send(new EditDenied(Id, Key, EditTarget.Interview, EditDeniedReason.SchemaNotFound, "schema not found")).ConfigureAwait(false);
+                await args.Connection.Send(new EditDenied(Id, Key, EditTarget.Attribute, EditDeniedReason.SchemaNotFound, "schema not found")).ConfigureAwait(false);
                 return;
             }
 
@@ -94,7 +94,7 @@ namespace Dacryptero.Web.Events.Receive
             var value = ToBson(attr_schema.Type, Value);
             if (value == null)
             {
-                await args.Connection.Send(new EditDenied(Id, Key, EditTarget.Attribute, EditDeniedReason.AttributeInvalid, "the send json value (" + Value.ValueKind + ") cannot be transformed into a value for " + attr_schema.Type)).ConfigureAwait(false);
+                await args.Connection.Send(new EditDenied(Id, Key, EditTarget.Attribute, EditDeniedReason.InvalidValueType, "the send json value (" + Value.ValueKind + ") cannot be transformed into a value for " + attr_schema.Type)).ConfigureAwait(false);
                 return;
             }
 

@@ -88,7 +88,7 @@ namespace Dacryptero.Web.Events.Receive
             }
 
             // finish
-            await args.Connection.Send(new EditAccept(Id, null, EditTarget.Attribute)).ConfigureAwait(false);
+            await args.Connection.Send(new EditAccept(Id, null, EditTarget.Interview)).ConfigureAwait(false);
         }
 
         public override void ReadJsonContent(JsonElement json)

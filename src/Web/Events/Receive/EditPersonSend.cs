@@ -1,4 +1,5 @@
 using Dacryptero;
+using Dacryptero.Data;
 using Dacryptero.Notifications;
 using Dacryptero.Web.Events.Send;
 using System;
