@@ -13,7 +13,7 @@ namespace Dacryptero.DB
     /// <summary>
     /// One database: plain.db, always open, and conf.db, open once it is decrypted with the database key.
     /// </summary>
-    public class DBSingleController : IDBDataQuery
+    public class DBSingleController : IDBDataQuery, IDisposable
     {
         public DBConfig Config { get; }
 
@@ -44,6 +44,12 @@ namespace Dacryptero.DB
                 System.IO.File.Delete(path);
             this.conf = new LiteDatabase(new ConnectionString { Filename = path, Password = Convert.ToBase64String(key) });
             return true;
+        }
+
+        public void Dispose()
+        {
+            this.conf?.Dispose();
+            this.plain.Dispose();
         }
 
         LiteDatabase Db(bool confidential) => confidential ? this.conf ?? throw new InvalidOperationException("the confidential database is closed") : this.plain;

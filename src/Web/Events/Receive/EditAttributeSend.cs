@@ -163,7 +163,7 @@ namespace Dacryptero.Web.Events.Receive
             switch (type)
             {
                 case SchemaAttributeType.DateTime:
-                    if (json.TryGetDateTime(out var dt))
+                    if (json.ValueKind == JsonValueKind.String && json.TryGetDateTime(out var dt))
                     {
                         return new BsonValue(dt);
                     }
@@ -192,7 +192,7 @@ namespace Dacryptero.Web.Events.Receive
                     break;
                 case SchemaAttributeType.Number:
                     // Accepts any JSON number, integers included, so 5 becomes 5.0.
-                    if (json.TryGetDouble(out var d))
+                    if (json.ValueKind == JsonValueKind.Number && json.TryGetDouble(out var d))
                     {
                         return new BsonValue(d);
                     }
@@ -200,7 +200,7 @@ namespace Dacryptero.Web.Events.Receive
                 case SchemaAttributeType.Int:
                     // Fails for fractions and for numbers outside the Int64 range, so 2.5 or 1e30
                     // is rejected.
-                    if (json.TryGetInt64(out var i))
+                    if (json.ValueKind == JsonValueKind.Number && json.TryGetInt64(out var i))
                     {
                         return new BsonValue(i);
                     }
