@@ -10,8 +10,7 @@ public partial class Grouper
     /// </summary>
     private static readonly HashSet<string> FieldNames = new(StringComparer.OrdinalIgnoreCase)
     {
-        "id", "created", "modified", "deleted", "role", "name", "contact", "interview", "time",
-        "location", "interviewer", "person", "filename"
+        "created", "modified", "role", "name", "contact", "time", "location", "interviewer"
     };
 
     public interface IEntry
