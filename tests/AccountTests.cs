@@ -34,7 +34,8 @@ public class AccountTests
         var config = await DBConfig.LoadAsync(folder);
         Assert.Single(config.Access);
         Assert.Equal(64, recovery.Length);
-        Assert.DoesNotContain("SQLite", File.ReadAllText(Path.Combine(folder, "conf.db")));
+        Assert.Contains("This is a LiteDB file", File.ReadAllText(Path.Combine(folder, "plain.db")));
+        Assert.DoesNotContain("LiteDB", File.ReadAllText(Path.Combine(folder, "conf.db")));
         Assert.True(DBController.Controllers["reg"].IsOpen);
     }
 
