@@ -3,6 +3,9 @@ using Dacryptero.Data;
 using Dacryptero.Data.Generator;
 using Dacryptero.DB;
 using Dacryptero.Notifications;
+using Dacryptero.Search;
+using Dacryptero.Search.Parser;
+using Dacryptero.Search.Sorting;
 using LiteDB;
 using Xunit;
 using Attribute = Dacryptero.Data.Attribute;
@@ -50,6 +53,26 @@ public class StorageTests
             listed.Add(f.Value.Name);
         Assert.Equal(new[] { "notes.txt" }, listed);
         Assert.Null(await reopened.GetFileAsync(ObjectId.NewObjectId()));
+
+        var session = new Session.Session();
+        session.AddController(reopened);
+        await reopened.UpdatePersonAsync(new Person { Id = person });
+        file.Name = "consent-form.pdf";
+        Assert.NotNull(await session.UpdateFile(file));
+        Assert.Equal(file.Id, Assert.Single(await SearchAsync(session, "consent")).Id);
+        file.Name = "agreement.pdf";
+        await session.UpdateFile(file);
+        Assert.Empty(await SearchAsync(session, "consent"));
+        Assert.Equal(file.Id, Assert.Single(await SearchAsync(session, "agreement")).Id);
+    }
+
+    static async Task<List<SearchResult>> SearchAsync(Session.Session session, string query)
+    {
+        var ast = new AstTransformer { ExtendedTransformation = true }.Transform(new Grouper().ToAst(query, new Grouper().GroupTokens(query, Tokenizer.Tokenize(query))));
+        var results = new List<SearchResult>();
+        await foreach (var result in session.DoSearch(ast, new SortConfig()))
+            results.Add(result);
+        return results;
     }
 
     [Fact]

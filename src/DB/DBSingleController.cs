@@ -123,6 +123,8 @@ namespace Dacryptero.DB
                 return Task.FromResult<DBValue<bool>?>(null);
             this.conf.GetCollection<FileEntry>("fileEntries").Upsert(file.Entries);
             this.conf.GetCollection<Data.File>("files").Upsert(file);
+            this.conf.GetCollection<IndexEntry>("index").DeleteMany(x => x.Source == IndexSource.Files && x.Target == file.Id);
+            this.SetIndex(IndexSource.Files, file.Id, file.Name, true, false, new LogTransmitter());
             return Task.FromResult<DBValue<bool>?>(new DBValue<bool>(this, true));
         }
 
