@@ -79,6 +79,10 @@ public class EditTests
         Assert.Equal("new@example.org", (await db.GetPersonAsync(ann.Id))!.Value.Value.ConfData!.Contact);
         Assert.Single(await SearchAsync(client, "miller"));
         Assert.Empty(await SearchAsync(client, "smith"));
+        await client.SendAsync("EditPersonSend", new { id = ann.Id.ToString(), delete = false, contact = "" });
+        Assert.Equal("contact", (await client.ExpectAsync("EditAccept")).GetProperty("key").GetString());
+        await client.ExpectAsync("EditAccept");
+        Assert.Single(await SearchAsync(client, "miller"));
 
         await client.SendAsync("EditPersonSend", new { id = ann.Id.ToString(), delete = true });
         Assert.Equal("Person deleted", (await other.ExpectAsync("Notification")).GetProperty("title").GetString());

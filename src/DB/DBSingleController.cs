@@ -158,10 +158,12 @@ namespace Dacryptero.DB
         }
 
         /// <summary>
-        /// Adds, or removes, the index entry of one value in the database that confidential names.
+        /// Adds, or removes, the index entry of one value in the database that confidential names; none for an empty value.
         /// </summary>
         public void SetIndex(IndexSource source, ObjectId target, string value, bool confidential, bool remove, ITransmitter transmitter)
         {
+            if (string.IsNullOrEmpty(value))
+                return;
             if (confidential && this.conf == null)
             {
                 transmitter.SendNotification(Notification.Error("index not updated", "the confidential database of " + this.Config.Name + " is closed"));
