@@ -183,6 +183,7 @@ public class SearchTests
     [InlineData(FieldComparer.StartWith, "jo", "TJo|Chn Smith")]
     [InlineData(FieldComparer.EndsWith, "ITH", "CJohn Sm|Tith")]
     [InlineData(FieldComparer.Regex, "sm.th", "CJohn |TSmith")]
+    [InlineData(FieldComparer.Regex, @"\S+$", "CJohn |TSmith")]
     [InlineData(FieldComparer.Regex, "(", "-")]
     [InlineData(FieldComparer.Equality, "john smith", "CJohn Smith")]
     [InlineData(FieldComparer.Lower, "k", "CJohn Smith")]

@@ -163,11 +163,12 @@ public static class SingleFieldSearcher {
     /// <summary>
     /// Comparison is case-insensitive on lower-cased copies, but previews are cut from the original
     /// dbValue so the user sees its real casing. Offsets taken from the lower-cased string are
-    /// reused on dbValue, which assumes lower-casing keeps the length.
+    /// reused on dbValue, which assumes lower-casing keeps the length. A regex pattern keeps its
+    /// casing, since upper-case escapes such as \S differ from lower-case ones.
     /// </summary>
     private static (double foundQuality, ResultFound? foundInfo) Search(FoundType found, string name, string dbValue, FieldComparer comparer, string queryValue) {
         string lowerCased = dbValue.ToLowerInvariant();
-        queryValue = queryValue.ToLowerInvariant();
+        if (comparer != FieldComparer.Regex) queryValue = queryValue.ToLowerInvariant();
 
         ResultFound info = new ResultFound(found, name);
         
@@ -263,8 +264,8 @@ public static class SingleFieldSearcher {
 
                 break;
             }
-            // The lower-cased pattern runs case-insensitively on the original-case value, so the
-            // preview offsets and casing come from dbValue.
+            // The pattern runs case-insensitively on the original-case value, so the preview
+            // offsets and casing come from dbValue.
             case FieldComparer.Regex: {
                 try {
                     // A new compiled regex is built per call; a malformed pattern throws and is
