@@ -33,7 +33,7 @@ public partial class Grouper
                 case TokenType.GroupEnd:
                     {
                         // A GroupEnd with no open group is ignored instead of throwing; groups
-                        // left open at the end are never passed to GroupByOperator.
+                        // left open at the end are closed after the last token.
                         if (groupStack.Count > 0)
                         {
                             GroupByOperator(source, currentGroup, OperatorOrder);
@@ -48,6 +48,11 @@ public partial class Grouper
                         break;
                     }
             }
+        }
+        while (groupStack.Count > 0)
+        {
+            GroupByOperator(source, currentGroup, OperatorOrder);
+            currentGroup = groupStack.Pop();
         }
         GroupByOperator(source, rootGroup, OperatorOrder);
         return rootGroup;
