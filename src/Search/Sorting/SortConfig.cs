@@ -29,13 +29,13 @@ public class SortConfig {
     /// </summary>
     public void Optimize() {
         Reduce();
+        Options.RemoveAll(x => x.Target == SortOption.SortTarget.None);
 
         if (Options.Count == 0) {
             // With nothing left after reduction, results fall back to best score first.
             Options.Add(new(SortOption.SortTarget.Score, null, SortOption.SortDirection.Descending));
         }
         
-        Options.RemoveAll(x => x.Target == SortOption.SortTarget.None);
         // Indexes are rebuilt after removals because positions in Options have shifted.
         OptionIndex.Clear();
 
