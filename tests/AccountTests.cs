@@ -48,6 +48,14 @@ public class AccountTests
         var info = client.Received.Single(x => x.GetProperty("$type").GetString() == "InfoSend");
         Assert.Equal("login", info.GetProperty("databases")[0].GetString());
         Assert.Equal(1u, (await DBConfig.LoadAsync(Path.Combine(server.Data, "login"))).Access[0].FidoCounter);
+
+        // an assertion without a user handle is tried against every credential
+        using var noHandle = await server.ConnectAsync();
+        await noHandle.SendAsync("AccountLogin", new { username = "bob", password = "pw2" });
+        var assertion = key.Login((await noHandle.ExpectAsync("FidoRequest")).GetProperty("data"));
+        assertion["response"]!.AsObject().Remove("userHandle");
+        await noHandle.SendAsync("FidoReceive", new { method = "login", value = assertion });
+        Assert.Equal(JsonValueKind.Null, (await noHandle.ExpectAsync("FidoResult")).GetProperty("error").ValueKind);
     }
 
     [Fact]
