@@ -83,7 +83,7 @@ namespace Dacryptero.Data.Generator
 
         public static async Task<NameGenerator> GetNameGeneratorAsync()
         {
-            WebClient wc = new();
+            using WebClient wc = new();
 
             List<string> firstNames = new();
             Serilog.Log.Verbose("Download female first names");
@@ -108,11 +108,13 @@ namespace Dacryptero.Data.Generator
         {
             // Null or empty JSON strings are dropped, so names can be taken by index without an
             // empty result.
-            return JsonDocument.Parse(await webClient.DownloadDataTaskAsync(url).ConfigureAwait(false))
+            using var document = JsonDocument.Parse(await webClient.DownloadDataTaskAsync(url).ConfigureAwait(false));
+            return document
                     .RootElement
                     .EnumerateArray()
                     .Select(x => x.GetString() ?? "")
-                    .Where(x => x != "");
+                    .Where(x => x != "")
+                    .ToList();
         }
     }
 }

@@ -35,7 +35,9 @@ namespace Dacryptero.Data.Generator
             string url = ApiSource + "?action=query&format=json&titles=" +
                 HttpUtility.UrlEncode(title) + "&prop=extracts&exintro&explaintext";
 
-            JsonElement rootElement = JsonDocument.Parse(await new System.Net.WebClient().DownloadDataTaskAsync(url).ConfigureAwait(false)).RootElement;
+            using var webClient = new System.Net.WebClient();
+            using var document = JsonDocument.Parse(await webClient.DownloadDataTaskAsync(url).ConfigureAwait(false));
+            JsonElement rootElement = document.RootElement;
 
             var textElement = rootElement
                 .GetProperty("query")
