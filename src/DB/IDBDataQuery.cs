@@ -10,7 +10,7 @@ namespace Dacryptero.DB
         /// <summary>
         /// Returns null when no person has this id.
         /// </summary>
-        Task<DBValue<Data.Person>?> GetPersonAsync(ObjectId id, CancellationToken cancellatonToken);
+        Task<DBValue<Data.Person>?> GetPersonAsync(ObjectId id, CancellationToken cancellationToken);
 
         /// <summary>
         /// The bool in the result reports whether the update took effect.
