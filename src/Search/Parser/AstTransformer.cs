@@ -268,12 +268,12 @@ public class AstTransformer
         if (ast is Group group)
         {
             //RoleOption
-            if (group.Options.Where(x => x is RoleOption).Cast<RoleOption>().Select(x => x.Role).Distinct().Count() > 1) return Fail.Default;
+            if (group.Options.OfType<RoleOption>().Select(x => x.Role).Distinct().Count() > 1) return Fail.Default;
             //TypeOption
-            if (group.Options.Where(x => x is TypeOption).Cast<TypeOption>().Select(x => x.Type).Distinct().Count() > 1) return Fail.Default;
+            if (group.Options.OfType<TypeOption>().Select(x => x.Type).Distinct().Count() > 1) return Fail.Default;
             // The earlier check guarantees at most one distinct type here, so the first TypeOption
             // stands for all of them.
-            var typeOption = group.Options.Where(x => x is TypeOption).Cast<TypeOption>().Select(x => (SearchResultType?)x.Type).FirstOrDefault();
+            var typeOption = group.Options.OfType<TypeOption>().Select(x => (SearchResultType?)x.Type).FirstOrDefault();
             if (typeOption is { } type && type != SearchResultType.Person)
             {
                 // Attribute and role options only apply to persons, so combining them with another
@@ -292,7 +292,7 @@ public class AstTransformer
         {
             // Only an AndGroup made entirely of option-only groups is merged; one item with
             // content keeps the and-form.
-            if (!andGroup.Items.All(x => x is Group { Options.Count: >0, Items.Count: 0 } _)) return null;
+            if (!andGroup.Items.All(x => x is Group { Options.Count: >0, Items.Count: 0 })) return null;
             var group = new Group();
             foreach (var item in andGroup.Items)
             {
@@ -365,10 +365,8 @@ public class AstTransformer
             {
                 
                 var options = new List<OptionBase>();
-                options.AddRange(group.Options.Where(x => x is SortOption).Cast<SortOption>().Select(x =>
+                options.AddRange(group.Options.OfType<SortOption>().Select(x =>
                 {
-                    SortOption.SortTarget target = x.Target;
-                    string name = x.Name;
                     // Sorting under a negation is lifted with its direction reversed; other
                     // directions stay as they are.
                     SortOption.SortDirection direction = x.Direction switch
@@ -377,7 +375,7 @@ public class AstTransformer
                         SortOption.SortDirection.Descending => SortOption.SortDirection.Ascending,
                         _ => x.Direction
                     };
-                    return new SortOption(target, name, direction);
+                    return new SortOption(x.Target, x.Name, direction);
                 }));
                 group.Options.RemoveAll(x => x is SortOption);
                 if (options.Count > 0)
