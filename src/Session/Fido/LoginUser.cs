@@ -136,7 +136,7 @@ public class LoginUser : UserBase
     {
         try
         {
-            var srp = await resp.VerifyAsync(
+            var result = await resp.VerifyAsync(
                 AssertionOptions,
                 Configuration,
                 access.FidoPublicKey.ToArray(),
@@ -147,7 +147,7 @@ public class LoginUser : UserBase
             );
             // The new signature counter is stored before the key is decrypted. A later decryption
             // failure still leaves the counter advanced.
-            access.FidoCounter = srp.SignCount;
+            access.FidoCounter = result.SignCount;
             await controller.Config.SaveAsync().ConfigureAwait(false);
         }
         catch (Exception e)
@@ -185,9 +185,9 @@ public class LoginUser : UserBase
         using var cs = new CryptoStream(inputStream, transform, CryptoStreamMode.Read);
         using var os = new MemoryStream();
         cs.CopyTo(os);
-        var bz = os.ToArray();
+        var key = os.ToArray();
 
-        var hash = SHA512.HashData(bz);
+        var hash = SHA512.HashData(key);
         var val = controller.Config.RecoveryKeyHash;
         // Hashes must match in both length and content. With equal lengths, StartsWith is a full
         // compare.
@@ -196,7 +196,7 @@ public class LoginUser : UserBase
             return "critical security error: decrypted key doesn't match to database key. The access to the database could be lost!";
         }
 
-        var info = new UnlockedDBInfo(controller, bz);
+        var info = new UnlockedDBInfo(controller, key);
         // Unlocking again replaces the earlier entry for this database name.
         Connection.UnlockedDBs.AddOrUpdate(
             controller.Config.Name,
