@@ -1,10 +1,10 @@
 namespace Dacryptero.Data
 {
+    /// <summary>
+    /// Names the collection that an index entry comes from.
+    /// </summary>
     public enum IndexSource
     {
-        /// <summary>
-        /// Names the collection that an index entry comes from.
-        /// </summary>
         Files,
         Interviews,
         Persons,

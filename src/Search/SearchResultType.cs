@@ -1,10 +1,10 @@
 namespace Dacryptero.Search
 {
+    /// <summary>
+    /// Tells which kind of record a search hit points to.
+    /// </summary>
     public enum SearchResultType
     {
-        /// <summary>
-        /// Tells which kind of record a search hit points to.
-        /// </summary>
         Interview,
         Person,
         File,

@@ -1,10 +1,10 @@
 namespace Dacryptero.Search
 {
+    /// <summary>
+    /// OptionName and OptionValue come in pairs, as in name:value.
+    /// </summary>
     public enum TokenType
     {
-        /// <summary>
-        /// OptionName and OptionValue come in pairs, as in name:value.
-        /// </summary>
         Word,
         OptionName,
         OptionValue,

@@ -1,11 +1,11 @@
 namespace Dacryptero.Data.Schema
 {
+    /// <summary>
+    /// PersonGenerator makes a value for every member here; any new member would get a null
+    /// value.
+    /// </summary>
     public enum SchemaAttributeType
     {
-        /// <summary>
-        /// PersonGenerator makes a value for every member here; any new member would get a null
-        /// value.
-        /// </summary>
         DateTime,
         SingleLine,
         MultiLine,

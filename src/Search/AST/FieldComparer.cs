@@ -1,10 +1,10 @@
 namespace Dacryptero.Search.AST
 {
+    /// <summary>
+    /// The four ordering comparers apply to ordered values, and the last four apply to text.
+    /// </summary>
     public enum FieldComparer
     {
-        /// <summary>
-        /// The four ordering comparers apply to ordered values, and the last four apply to text.
-        /// </summary>
         Equality,
         LowerOrEqual,
         Lower,

@@ -1,10 +1,10 @@
 namespace Dacryptero.Web.Events.Send
 {
+    /// <summary>
+    /// Reasons sent back to the client when an edit request is rejected.
+    /// </summary>
     public enum EditDeniedReason
     {
-        /// <summary>
-        /// Reasons sent back to the client when an edit request is rejected.
-        /// </summary>
         IdNotFound,
         SchemaNotFound,
         AttributeNotAvailable,

@@ -1,10 +1,10 @@
 namespace Dacryptero.Web.Events.Send
 {
+    /// <summary>
+    /// The kind of object that an edit session starts on.
+    /// </summary>
     public enum EditTarget
     {
-        /// <summary>
-        /// The kind of object that an edit session starts on.
-        /// </summary>
         Interview,
         Person,
         Attribute
