@@ -37,7 +37,7 @@ public sealed class ServerFixture : IAsyncLifetime
     public Task<Client> ConnectAsync() => Client.ConnectAsync(new Uri($"ws://127.0.0.1:{Port}/ws"));
 
     /// <summary>
-    /// Job 2: a new database with one account on a software key; returns the connection, the key and the recovery key.
+    /// A new database with one account on a software key; returns the connection, the key and the recovery key.
     /// </summary>
     public async Task<(Client Client, SoftwareAuthenticator Key, string RecoveryKey)> RegisterAsync(string database, string username, string password)
     {
@@ -53,7 +53,7 @@ public sealed class ServerFixture : IAsyncLifetime
     }
 
     /// <summary>
-    /// Job 3: signs in on a new connection; returns it with the FidoResult's error (null on success).
+    /// Signs in on a new connection; returns it with the FidoResult's error (null on success).
     /// </summary>
     public async Task<(Client Client, string? Error)> LoginAsync(SoftwareAuthenticator key, string username, string password, bool unlock = false)
     {
